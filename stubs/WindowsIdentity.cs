@@ -1,6 +1,5 @@
-// Stand-in for Windows' account identity, compiled in only off Windows, where Mono throws
-// NotImplementedException for WindowsIdentity.User: the current Unix user gets the SID that
-// Samba gives a Unix uid, S-1-22-1-<uid>.
+// Stand-in for Windows' account identity (Mono throws NotImplementedException for
+// WindowsIdentity.User): the Unix user gets the SID Samba gives a uid, S-1-22-1-<uid>.
 using System.Runtime.InteropServices;
 
 namespace System.Security.Principal {

@@ -1,7 +1,5 @@
-// Stand-in for the ValbeVik Next desktop app's end of the browser connector pipe; the app is not
-// part of this project. It listens on the per-user pipe the host names from the same SID, serves one
-// host after another until stopped, prints each frame it receives (the hello included) and sends
-// every frame after the hello back unchanged.
+// Stand-in for the ValbeVik Next app's end of the host's per-user pipe: serves one host after another,
+// prints each frame it receives and sends every frame after the hello back unchanged.
 using System;
 using System.IO;
 using System.IO.Pipes;

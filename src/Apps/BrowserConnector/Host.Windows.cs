@@ -103,6 +103,7 @@ internal static class BrowserConnectorHost {
       Receipt("starting", pipeName, args);
       using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous)) {
         pipe.Connect(5000);
+        if (pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier)).Value != sid) throw new UnauthorizedAccessException("pipe_owner");
         object hello = new { type = "hello", version = 1, extensionId = ExtensionId, browserPrincipal = sid, pid = Process.GetCurrentProcess().Id };
         WriteFrame(pipe, Encoding.UTF8.GetBytes(Json.Serialize(hello)));
         Receipt("connected", pipeName, args);
