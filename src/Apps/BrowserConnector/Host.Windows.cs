@@ -33,7 +33,7 @@ internal static class BrowserConnectorHost {
     }
     uint length = BitConverter.ToUInt32(header, 0);
     if (length == 0 || length > MaxFrame) throw new InvalidDataException("message_limit");
-    byte[] frame = new byte[(int)length];
+    byte[] frame = new byte[length];
     read = 0;
     while (read < frame.Length) {
       int count = stream.Read(frame, read, frame.Length - read);
