@@ -76,9 +76,9 @@ internal static class BrowserConnectorHost {
       int? parent = null;
       try {
         string queryText = "SELECT ParentProcessId FROM Win32_Process WHERE ProcessId=" + self.Id;
-        EnumerationOptions eo = new EnumerationOptions { Timeout = TimeSpan.FromSeconds(2), ReturnImmediately = false };
-        using (ManagementObjectSearcher query = new ManagementObjectSearcher(null, queryText, eo))
-        foreach (ManagementObject item in query.Get()) parent = Convert.ToInt32(item["ParentProcessId"]);
+        EnumerationOptions options = new EnumerationOptions { Timeout = TimeSpan.FromSeconds(2), ReturnImmediately = false };
+        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(null, queryText, options))
+        foreach (ManagementObject item in searcher.Get()) parent = Convert.ToInt32(item["ParentProcessId"]);
       } catch { }
       File.WriteAllText(receiptPath, Json.Serialize(new {
         label = Label, pid = self.Id, parent_pid = parent, executable = path, command = "\"" + path + "\" " + string.Join(" ", args),
